@@ -6,6 +6,9 @@ using System.Threading;
 
 namespace SovietRoom
 {
+    // Reads the desktop icon rectangles in screen coordinates; false when they are unknown.
+    internal delegate bool DesktopIconReader(out List<Rectangle> bounds);
+
     // Icon bounds are read on a worker thread; the last snapshot is
     // served until it grows too old.
     internal sealed class DesktopIconMonitor : IDisposable

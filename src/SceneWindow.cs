@@ -37,7 +37,7 @@ namespace SovietRoom
             TopMost = true;
             Bounds = bounds;
             BackColor = Color.Black;
-            Text = canvas.Zone == ZoneId.Rug
+            Text = canvas.Zone == ZoneId.Carpet
                 ? "Советская комната — ковёр"
                 : "Советская комната — лоджия";
             canvas.Dock = DockStyle.Fill;
