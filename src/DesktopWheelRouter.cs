@@ -92,12 +92,6 @@ namespace SovietRoom
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
         private static extern IntPtr GetModuleHandle(string name);
 
-        [DllImport("user32.dll")]
-        private static extern bool IsWindow(IntPtr window);
-
-        [DllImport("user32.dll")]
-        private static extern bool IsWindowVisible(IntPtr window);
-
         private readonly Control dispatcher;
         private readonly Func<Point, int, bool> handler;
         // Native code keeps only a function pointer, so the delegate is held here until the hook
@@ -179,7 +173,7 @@ namespace SovietRoom
                 int delta = unchecked((short)(data.MouseData >> 16));
                 foreach (DesktopWheelTarget target in targets)
                 {
-                    if (!target.Area.Contains(screen) || !IsWindow(target.Handle) || !IsWindowVisible(target.Handle)) continue;
+                    if (!target.Area.Contains(screen) || !DesktopSurfaceNative.IsWindow(target.Handle) || !DesktopSurfaceNative.IsWindowVisible(target.Handle)) continue;
                     bool handled = false;
                     try
                     {
