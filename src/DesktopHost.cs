@@ -320,8 +320,9 @@ namespace SovietRoom
                 {
                     // The numbers are fixed drop anchors in the zone's relative coordinates. The
                     // carpet uses (0.748, 0.27) and the balcony uses (0.713, 0.574). They are the
-                    // same values used by SelectFolder.
-                    ImportPaths(zone, dialog.FileNames, zone == ZoneId.Carpet ? 0.748f : 0.713f, zone == ZoneId.Carpet ? 0.27f : 0.574f);
+                    // same values used by SelectFolder. Chosen items are not moved off the
+                    // desktop, as the dialog's title promises; only a drop moves them.
+                    ImportPaths(zone, dialog.FileNames, zone == ZoneId.Carpet ? 0.748f : 0.713f, zone == ZoneId.Carpet ? 0.27f : 0.574f, false);
                 }
             }
         }
@@ -336,7 +337,7 @@ namespace SovietRoom
                 dialog.SelectedPath = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
                 if (dialog.ShowDialog(FindWindow(zone)) == DialogResult.OK && InteractionRules.CanAccess(state, zone))
                 {
-                    ImportPaths(zone, new string[] { dialog.SelectedPath }, zone == ZoneId.Carpet ? 0.748f : 0.713f, zone == ZoneId.Carpet ? 0.27f : 0.574f);
+                    ImportPaths(zone, new string[] { dialog.SelectedPath }, zone == ZoneId.Carpet ? 0.748f : 0.713f, zone == ZoneId.Carpet ? 0.27f : 0.574f, false);
                 }
             }
         }
@@ -384,10 +385,10 @@ namespace SovietRoom
         {
             SceneCanvas canvas = sender as SceneCanvas;
             if (exiting || canvas == null || e == null || canvas.Zone != e.Zone || !InteractionRules.CanAccess(state, e.Zone)) return;
-            ImportPaths(e.Zone, e.Paths, e.X, e.Y);
+            ImportPaths(e.Zone, e.Paths, e.X, e.Y, true);
         }
 
-        private void ImportPaths(ZoneId zone, string[] paths, float x, float y)
+        private void ImportPaths(ZoneId zone, string[] paths, float x, float y, bool moveDesktopItems)
         {
             if (paths == null || !Edition.IsZoneAvailable(zone) || !InteractionRules.CanAccess(state, zone)) return;
             List<string> failed = new List<string>();
@@ -418,7 +419,7 @@ namespace SovietRoom
                     if (!PocketLayout.TryFind(store.Data.Items, zone, x, y, existing == null ? null : existing.Id,
                         canvasWidth, canvasHeight, PocketLayout.GetZoom(store.Data, zone), out placement))
                         throw new InvalidOperationException("В этой области закончилось место. Наведите курсор на открытую область и уменьшите масштаб: Ctrl + колёсико вниз.");
-                    store.Import(paths[i], zone, placement.X, placement.Y, true);
+                    store.Import(paths[i], zone, placement.X, placement.Y, moveDesktopItems);
                     committed++;
                 }
                 catch (Exception ex)
@@ -696,11 +697,12 @@ namespace SovietRoom
             if (desktopIcons != null) { desktopIcons.Dispose(); desktopIcons = null; }
             CloseWindows();
             // Saving happens after the windows close and only if loading succeeded. A save error
-            // is logged, not thrown, so the rest of the teardown still runs.
+            // is logged, and shown when showErrors is set, not thrown, so the rest of the
+            // teardown still runs.
             if (store != null && dataLoaded)
             {
                 try { store.Save(); }
-                catch (Exception ex) { Program.Log(ex); }
+                catch (Exception ex) { Program.Log(ex); if (showErrors) ShowMessage("Не удалось сохранить комнату: " + ex.Message, MessageBoxIcon.Error); }
             }
             // The icon is hidden before it is disposed, so no stale tray icon stays in the
             // notification area.
