@@ -603,8 +603,7 @@ namespace SovietRoom
                 string canonical;
                 if (!ShortcutStore.TryValidateImportPath(path, out canonical, out reason)) return DragDropEffects.None;
                 desktop = desktop && IsDesktopSource != null && IsDesktopSource(canonical);
-                string extension = Path.GetExtension(canonical);
-                shortcuts = shortcuts && File.Exists(canonical) && (string.Equals(extension, ".lnk", StringComparison.OrdinalIgnoreCase) || string.Equals(extension, ".url", StringComparison.OrdinalIgnoreCase));
+                shortcuts = shortcuts && File.Exists(canonical) && ShortcutStore.IsShortcutFile(canonical);
             }
             DragDropEffects wanted = desktop ? DragDropEffects.Move : shortcuts ? DragDropEffects.Copy : DragDropEffects.Link;
             if ((e.AllowedEffect & wanted) == 0)

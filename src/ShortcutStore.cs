@@ -705,7 +705,7 @@ namespace SovietRoom
             catch (IOException ex) { throw new IOException("Не удалось переместить папку. Проверьте, что рабочий стол и хранилище находятся на одном диске и папка не занята. Папка сохранена; можно перенести её ярлык вместо самой папки.", ex); }
         }
 
-        static bool IsShortcutFile(string path)
+        internal static bool IsShortcutFile(string path)
         {
             string extension = Path.GetExtension(path);
             return string.Equals(extension, ".lnk", StringComparison.OrdinalIgnoreCase) || string.Equals(extension, ".url", StringComparison.OrdinalIgnoreCase);
