@@ -11,24 +11,28 @@ namespace SovietRoom.Tests
         public void FreshSnapshotIsACopyAndAFailedReadKeepsItUntilItGoesStale()
         {
             int reads = 0;
+            int failing = 0;
             DesktopIconReader reader = delegate(out List<Rectangle> bounds)
             {
-                // Only the first read succeeds; every later one fails.
-                bounds = Interlocked.Increment(ref reads) == 1 ? new List<Rectangle> { new Rectangle(1, 2, 3, 4) } : null;
+                // Reads succeed until the test turns them off; every later one fails.
+                Interlocked.Increment(ref reads);
+                bounds = Volatile.Read(ref failing) == 0 ? new List<Rectangle> { new Rectangle(1, 2, 3, 4) } : null;
                 return bounds != null;
             };
-            using (DesktopIconMonitor monitor = new DesktopIconMonitor(reader, 20, 400))
+            using (DesktopIconMonitor monitor = new DesktopIconMonitor(reader, 20, 1500))
             {
-                List<Rectangle> first;
-                Assert.True(WinFormsHelper.PumpUntil(delegate { return monitor.TryGetFreshBounds(out first); }));
+                List<Rectangle> first = null;
+                Assert.True(SpinWait.SpinUntil(delegate { return monitor.TryGetFreshBounds(out first); }, 5000));
+                Volatile.Write(ref failing, 1);
+                int readsWhenFailing = Volatile.Read(ref reads);
+                Assert.True(SpinWait.SpinUntil(delegate { return Volatile.Read(ref reads) > readsWhenFailing + 2; }, 5000));
                 Assert.True(monitor.TryGetFreshBounds(out first));
                 first.Clear();
-                Assert.True(WinFormsHelper.PumpUntil(delegate { return Volatile.Read(ref reads) > 2; }));
                 List<Rectangle> second;
                 Assert.True(monitor.TryGetFreshBounds(out second));
                 Assert.Equal(new Rectangle(1, 2, 3, 4), Assert.Single(second));
 
-                Thread.Sleep(500);
+                Thread.Sleep(1600);
                 Assert.False(monitor.TryGetFreshBounds(out second));
                 Assert.Null(second);
             }
