@@ -150,10 +150,10 @@ namespace SovietRoom
             try
             {
                 Guid accessibleId = typeof(IAccessible).GUID;
-                int result1 = AccessibleObjectFromWindow(window,
+                int hresult = AccessibleObjectFromWindow(window,
                     ObjectIdClient, ref accessibleId, out list);
                 // A nonzero HRESULT or a null object means the list cannot be read.
-                if (result1 != 0 || list == null) return false;
+                if (hresult != 0 || list == null) return false;
                 bool listVisible;
                 if (!TryGetVisibleState(list.get_accState(ChildIdSelf),
                     out listVisible)) return false;
@@ -166,10 +166,10 @@ namespace SovietRoom
                 if (count == 0) return true;
                 children = new object[count];
                 int obtained;
-                result1 = AccessibleChildren(list, ChildIdSelf, count,
+                hresult = AccessibleChildren(list, ChildIdSelf, count,
                     children, out obtained);
                 // A short read fails the whole list rather than leaving some icons out.
-                if (result1 != 0 || obtained != count) return false;
+                if (hresult != 0 || obtained != count) return false;
 
                 List<Rectangle> listBounds = new List<Rectangle>();
                 foreach (object child in children)

@@ -75,7 +75,7 @@ internal const string RestoreEventName = "Local\\SovietRoom.Desktop.Restore";
                 builder.AppendLine(DateTime.Now.ToString("O") + " SovietRoom " + Version + "; OS=" + Environment.OSVersion + "; CLR=" + Environment.Version + "; process=" + (Environment.Is64BitProcess ? "64-bit" : "32-bit"));
                 // Walks the whole inner-exception chain, writing each native error code and any
                 // Data entries, before the full ToString.
-                for (Exception item = ex; item != null; item = item.InnerException) { Win32Exception win = item as Win32Exception; if (win != null) builder.AppendLine("NativeErrorCode=" + win.NativeErrorCode + " (" + win.Message + ")"); foreach (DictionaryEntry item2 in item.Data) builder.AppendLine(item2.Key + "=" + item2.Value); }
+                for (Exception item = ex; item != null; item = item.InnerException) { Win32Exception win = item as Win32Exception; if (win != null) builder.AppendLine("NativeErrorCode=" + win.NativeErrorCode + " (" + win.Message + ")"); foreach (DictionaryEntry entry in item.Data) builder.AppendLine(entry.Key + "=" + entry.Value); }
                 builder.AppendLine(ex.ToString()); File.AppendAllText(Path.Combine(DataDirectory, "error.log"), builder.ToString(), Encoding.UTF8);
             } catch {}
         }

@@ -188,12 +188,13 @@ namespace SovietRoom {
       // pointer, so a collected delegate would crash the callback.
       callback = OnWindowEvent;
       // Out-of-context hooks need no injected DLL; events arrive on the thread that set the hook,
-      // which must pump messages.
-      const uint outOfContext = 0x0002;
+      // which must pump messages. WINEVENT_OUTOFCONTEXT is 0, so only WINEVENT_SKIPOWNPROCESS
+      // shows in the value.
+      const uint outOfContextSkipOwnProcess = 0x0002;
       foregroundHook = NativeDesktop.SetWinEventHook(
-        3, 3, IntPtr.Zero, callback, 0, 0, outOfContext);
+        3, 3, IntPtr.Zero, callback, 0, 0, outOfContextSkipOwnProcess);
       windowHook = NativeDesktop.SetWinEventHook(
-        0x00008000, 0x0000800B, IntPtr.Zero, callback, 0, 0, outOfContext);
+        0x00008000, 0x0000800B, IntPtr.Zero, callback, 0, 0, outOfContextSkipOwnProcess);
     }
 
     void OnWindowEvent(IntPtr hook, uint eventType, IntPtr hwnd,
