@@ -37,7 +37,7 @@ namespace SovietRoom
         private bool reloadQueued;
         private bool swapped;
         private bool dataLoaded;
-        private List<System.Drawing.Rectangle> occludingWindows = new List<Rectangle>();
+        private List<Rectangle> occludingWindows = new List<Rectangle>();
         private ZoneId singleZone = Edition.DefaultZone;
 
         internal DesktopHost(string rootDirectory, EventWaitHandle restoreSignal)
@@ -612,7 +612,7 @@ namespace SovietRoom
                     // The reload runs through RunUserAction, so a failure shows a message instead
                     // of escaping the message loop. ReloadDisplays has already closed the windows
                     // in that case.
-                    if (!exiting) RunUserAction(new Action(ReloadDisplays));
+                    if (!exiting) RunUserAction(ReloadDisplays);
                 }));
             }
             catch (InvalidOperationException) { reloadQueued = false; }

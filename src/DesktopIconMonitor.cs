@@ -59,10 +59,9 @@ namespace SovietRoom
             {
                 bounds = null;
                 if (disposed || snapshot == null) return false;
-                long currentTime = Stopwatch.GetTimestamp();
                 // Age is in seconds from Stopwatch ticks, so it is unaffected by wall-clock
                 // changes.
-                double age = (double)(currentTime - capturedAt) /
+                double age = (double)(Stopwatch.GetTimestamp() - capturedAt) /
                     Stopwatch.Frequency;
                 if (age > maximumAgeSeconds) return false;
                 // Returns a copy, so callers can change it without touching the shared snapshot.

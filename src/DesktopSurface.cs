@@ -96,8 +96,8 @@ namespace SovietRoom
                 bounds = result;
                 return true;
             }
-            catch (System.Runtime.InteropServices.COMException) { return false; }
-            catch (System.Runtime.InteropServices.InvalidComObjectException) { return false; }
+            catch (COMException) { return false; }
+            catch (InvalidComObjectException) { return false; }
             catch (DllNotFoundException) { return false; }
             catch (EntryPointNotFoundException) { return false; }
         }

@@ -294,23 +294,23 @@ namespace SovietRoom
         /// Replaces every position in one pocket at once, with X and Y in 0..1. For example, a
         /// carpet holding 3 items needs exactly those 3 ids, and a 4th id is rejected.
         /// </summary>
-        public void SetPocketLayout(ZoneId zone, float zoom, IDictionary<string, System.Drawing.PointF> positions)
+        public void SetPocketLayout(ZoneId zone, float zoom, IDictionary<string, PointF> positions)
         {
             lock (sync)
             {
                 PrepareMutation();
                 ValidateZone(zone);
                 if (positions == null) throw new ArgumentNullException("positions");
-                var known = new Dictionary<string, System.Drawing.PointF>(StringComparer.Ordinal);
+                var known = new Dictionary<string, PointF>(StringComparer.Ordinal);
                 foreach (ShortcutItem item in Data.Items)
                 {
                     if (item.Zone != zone) continue;
-                    System.Drawing.PointF p;
+                    PointF p;
                     if (!positions.TryGetValue(item.Id, out p) || float.IsNaN(p.X) || float.IsInfinity(p.X) || p.X < 0 || p.X > 1 || float.IsNaN(p.Y) || float.IsInfinity(p.Y) || p.Y < 0 || p.Y > 1)
                         throw new ArgumentException("The layout must contain valid positions for every item in its pocket.", "positions");
                     // known keeps the old positions for rollback; Add throws on a repeated id,
                     // which ValidateData already rules out.
-                    known.Add(item.Id, new System.Drawing.PointF(item.X, item.Y));
+                    known.Add(item.Id, new PointF(item.X, item.Y));
                 }
                 // Every item in the pocket was checked above, so a larger count can only mean ids
                 // that are not in this pocket.
@@ -319,7 +319,7 @@ namespace SovietRoom
                 foreach (ShortcutItem item in Data.Items)
                     if (item.Zone == zone)
                     {
-                        System.Drawing.PointF point = positions[item.Id];
+                        PointF point = positions[item.Id];
                         item.X = point.X;
                         item.Y = point.Y;
                     }
@@ -331,7 +331,7 @@ namespace SovietRoom
                     else Data.BalconyZoom = previousZoom;
                     foreach (ShortcutItem item in Data.Items)
                     {
-                        System.Drawing.PointF point;
+                        PointF point;
                         if (known.TryGetValue(item.Id, out point)) { item.X = point.X; item.Y = point.Y; }
                     }
                     throw;
@@ -569,7 +569,7 @@ namespace SovietRoom
         void ValidateData(RoomData data)
         {
             if (data == null || data.Version != 1 || data.Items == null) throw new InvalidDataException("Unsupported or incomplete room data.");
-            var identifiers = new System.Collections.Generic.HashSet<string>(StringComparer.Ordinal);
+            var identifiers = new HashSet<string>(StringComparer.Ordinal);
             foreach (ShortcutItem item in data.Items)
             {
                 // Ids must be present and unique, because moves, layouts and journal recovery all

@@ -121,7 +121,7 @@ namespace SovietRoom {
       GetWindowThreadProcessId(hwnd, out process);
       return "hwnd=" + hwnd.ToString() +
         "; class=" + name +
-        "; own=" + ((int)unchecked(process) == Process.GetCurrentProcess().Id).ToString();
+        "; own=" + (process == unchecked((uint)Process.GetCurrentProcess().Id)).ToString();
     }
 
     internal static System.Collections.Generic.List<Rectangle> GetOccludingWindows() {
